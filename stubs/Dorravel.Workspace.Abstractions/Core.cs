@@ -49,18 +49,12 @@ namespace Dorravel.Workspace.Abstractions.Core
 
         public Task<object?> GetConfig(string code, string key)
         {
-            lock (_values)
-            {
-                return Task.FromResult(_values.GetValueOrDefault((code, key)));
-            }
+            return Task.FromResult(_values.GetValueOrDefault((code, key)));
         }
 
         public Task SetConfig(string code, string key, object value)
         {
-            lock (_values)
-            {
-                _values[(code, key)] = value;
-            }
+            _values[(code, key)] = value;
             return Task.CompletedTask;
         }
 
