@@ -81,10 +81,11 @@ namespace Dorravel.Workspace.Plugin.Email.SMTP
                 try
                 {
                     // A non-numeric port throws inside this try and is reported as a connection
-                    // failure. The timeout is 10000 ms, which is 10 seconds.
+                    // failure. The timeout is 10000 ms, which is 10 seconds. Security is read as
+                    // SendEmailAsync reads it; this client can only use STARTTLS for any option but None.
                     using var client = new System.Net.Mail.SmtpClient(host, int.Parse(port))
                     {
-                        EnableSsl = security?.ToLower() == "true",
+                        EnableSsl = Enum.TryParse(security, true, out SecureSocketOptions testSecurity) && testSecurity != SecureSocketOptions.None,
                         Credentials = new NetworkCredential(username, password),
                         Timeout = 10000
                     };

@@ -68,9 +68,12 @@ namespace Dorravel.Workspace.Plugin.Email.SMTP.Tests
             Assert.Equal(new APIResult(true, "COMPONENT_INSTALLED", ""), await _plugin.Install(HWSInstallationPhase.Install, _context, null));
         }
 
-        [Fact]
-        public async Task TestConfigurationSendsATestMailToTheUsername()
+        [Theory]
+        [InlineData("None")]
+        [InlineData("true")]
+        public async Task TestConfigurationSendsATestMailToTheUsername(string security)
         {
+            _settings[_keys.Security] = security;
             Assert.Equal(new APIResult(true, "CONFIGURATION_VALIDATION_SUCCESS", ""), await _plugin.TestConfiguration(_settings));
             var received = Assert.Single(_sink.Messages);
             Assert.Equal("user@example.com", received.Sender);
@@ -96,10 +99,12 @@ namespace Dorravel.Workspace.Plugin.Email.SMTP.Tests
             Assert.Equal(new APIResult(false, "EMAIL_CONFIGURATION_MISSING", message), await _plugin.TestConfiguration(_settings));
         }
 
-        [Fact]
-        public async Task TestConfigurationReportsARefusedLogin()
+        [Theory]
+        [InlineData("HWS_PLUGIN_EMAIL_SMTP_PASSWORD", "wrong")]
+        [InlineData("HWS_PLUGIN_EMAIL_SMTP_SECURITY", "StartTls")]
+        public async Task TestConfigurationReportsAFailedConnection(string key, string value)
         {
-            _settings[_keys.Password] = "wrong";
+            _settings[key] = value;
             var result = await _plugin.TestConfiguration(_settings);
             Assert.Equal("INVALID_CONFIGURATION", result.Code);
             Assert.StartsWith("SMTP connection failed: ", result.Message);
