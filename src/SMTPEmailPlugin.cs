@@ -207,7 +207,7 @@ namespace Dorravel.Workspace.Plugin.Email.SMTP
                     return ErrorCodes.Get().Email().MUST_PROVIDE_RECEIVER_EMAIL.GetAPIResult("");
                 }
 
-                MimeMessage _email = new MimeMessage();
+                MimeMessage message = new MimeMessage();
                 if (request.Receivers.Count > 0)
                 {
                     request.Receivers.ForEach(email =>
@@ -215,7 +215,7 @@ namespace Dorravel.Workspace.Plugin.Email.SMTP
                         // MailboxAddress.Parse throws on malformed input, and that is caught by
                         // the generic handler below. One bad address fails the whole send, and
                         // nothing is sent.
-                        _email.To.Add(MimeKit.MailboxAddress.Parse(email.ToString()));
+                        message.To.Add(MimeKit.MailboxAddress.Parse(email.ToString()));
                     });
                 }
 
@@ -223,7 +223,7 @@ namespace Dorravel.Workspace.Plugin.Email.SMTP
                 {
                     request.Cc.ForEach(cc =>
                     {
-                        _email.Cc.Add(MimeKit.MailboxAddress.Parse(cc.ToString()));
+                        message.Cc.Add(MimeKit.MailboxAddress.Parse(cc.ToString()));
                     });
                 }
 
@@ -231,26 +231,26 @@ namespace Dorravel.Workspace.Plugin.Email.SMTP
                 {
                     request.Bcc.ForEach(bcc =>
                     {
-                        _email.Bcc.Add(MimeKit.MailboxAddress.Parse(bcc.ToString()));
+                        message.Bcc.Add(MimeKit.MailboxAddress.Parse(bcc.ToString()));
                     });
                 }
 
                 if (!string.IsNullOrWhiteSpace(request.SenderEmail))
                 {
                     // The sender address is also used as its display name.
-                    _email.From.Add(new MailboxAddress(request.SenderEmail.ToString(), request.SenderEmail.ToString()));
+                    message.From.Add(new MailboxAddress(request.SenderEmail.ToString(), request.SenderEmail.ToString()));
                 }
 
                 if (!string.IsNullOrWhiteSpace(request.Subject))
                 {
-                    _email.Subject = request.Subject.ToString();
+                    message.Subject = request.Subject.ToString();
                 }
 
                 if (!string.IsNullOrWhiteSpace(request.Body))
                 {
                     // No body part is set when the body is blank, so the message goes out without
                     // one. The body is always sent as HTML.
-                    _email.Body = new TextPart(MimeKit.Text.TextFormat.Html) { Text = request.Body };
+                    message.Body = new TextPart(MimeKit.Text.TextFormat.Html) { Text = request.Body };
                 }
 
 
@@ -267,12 +267,12 @@ namespace Dorravel.Workspace.Plugin.Email.SMTP
                 string smtpFromEmail = (string)await _componentContext.Config.GetConfig(GetCode(), HWSConfiguration.Get().Plugin().SMTPEmail().FromEmail).ConfigureAwait(false);
                 string smtpFromName = (string)await _componentContext.Config.GetConfig(GetCode(), HWSConfiguration.Get().Plugin().SMTPEmail().FromName).ConfigureAwait(false);
 
-                if (_email.From.Count == 0)
+                if (message.From.Count == 0)
                 {
                     // Used only when the request gave no sender. If FromName is null, the display
                     // name is the part of FromEmail before the first "@". A FromEmail with no "@"
                     // gives back the whole string.
-                    _email.From.Add(new MailboxAddress(smtpFromName ?? smtpFromEmail.Split("@")[0], smtpFromEmail));
+                    message.From.Add(new MailboxAddress(smtpFromName ?? smtpFromEmail.Split("@")[0], smtpFromEmail));
                 }
 
                 using (var smtp = new MailKit.Net.Smtp.SmtpClient())
@@ -282,7 +282,7 @@ namespace Dorravel.Workspace.Plugin.Email.SMTP
                     // disposed.
                     smtp.Connect(smtpHost, smtpPort, smtpSecurity);
                     smtp.Authenticate(smtpUsername, smtpPassword);
-                    await smtp.SendAsync(_email);
+                    await smtp.SendAsync(message);
                     smtp.Disconnect(true);
                     return SuccessCodes.Get().Email().EMAIL_SENT_SUCCESSFULLY.GetAPIResult();
                 }
