@@ -238,12 +238,12 @@ namespace Dorravel.Workspace.Plugin.Email.SMTP
                 if (!string.IsNullOrWhiteSpace(request.SenderEmail))
                 {
                     // The sender address is also used as its display name.
-                    message.From.Add(new MailboxAddress(request.SenderEmail.ToString(), request.SenderEmail.ToString()));
+                    message.From.Add(new MailboxAddress(request.SenderEmail, request.SenderEmail));
                 }
 
                 if (!string.IsNullOrWhiteSpace(request.Subject))
                 {
-                    message.Subject = request.Subject.ToString();
+                    message.Subject = request.Subject;
                 }
 
                 if (!string.IsNullOrWhiteSpace(request.Body))
