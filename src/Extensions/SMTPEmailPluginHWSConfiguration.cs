@@ -19,7 +19,7 @@ namespace Dorravel.Workspace.Plugin.Email.SMTP.Extensions
     public static class SMTPEmailPluginHWSConfigurationExtension
     {
         public static SMTPEmailPluginHWSConfiguration SMTPEmail(
-            this PluginHWSConfiguration ev)
+            this PluginHWSConfiguration configuration)
         {
             // The receiver is never read; each call returns a fresh instance holding the same
             // fixed key names.
